@@ -54,6 +54,7 @@ namespace ExtTriggering
                     double value = Convert.ToDouble(item);
                     Console.WriteLine(value.ToString());
                 }
+                CheckDMMError(myDmm);
             }
             catch (Exception ex)
             {
