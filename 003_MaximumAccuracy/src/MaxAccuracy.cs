@@ -22,9 +22,9 @@ namespace MaximumAccuracy
             {
                 string addr = "TCPIP0::203.0.113.16";
                 // The open call times out after 2000 ms, and every read or write after this waits
-                // up to 3000 ms.
+                // up to 10000 ms, as one reading at 100 NPLC with autozero on takes over 3 s.
                 myDmm.IO = (IMessage)myResourceManager.Open(addr, AccessMode.NO_LOCK, 2000, "");
-                myDmm.IO.Timeout = 3000;
+                myDmm.IO.Timeout = 10000;
                 myDmm.IO.Clear();
 
                 myDmm.WriteString("*RST");

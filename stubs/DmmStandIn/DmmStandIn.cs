@@ -5,6 +5,8 @@
 // of each function, VOLT, VOLT:AC, CURR, CURR:AC, RES, FRES, FREQ and TEMP, each a comma list of
 // values that its successive readings go through in turn (0 when not given); USB=1, a USB drive
 // is plugged in; EXT=ms, a trigger edge reaches the external trigger input every ms milliseconds.
+// A DC-volt reading takes the integration time set by VOLT:DC:NPLC, on a 60 Hz line, twice over
+// with autozero on; the time that CONF picks from a resolution is not modelled.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -40,6 +42,8 @@ namespace DmmStandIn
         private string function, configuration, triggerSource, view;
         private int sampleCount, triggerCount, busTriggers;
         private string downloadName;
+        private double nplc;
+        private bool autoZero;
 
         public Meter(params string[] args)
         {
@@ -161,9 +165,10 @@ namespace DmmStandIn
                 case "MMEM:CDIR": Find(args[0], folders.Contains); return null;
                 case "MMEM:CAT?": return Find(args[0], folders.Contains) is string listed ? Catalog(listed) : null;
                 case "MMEM:DOWN:FNAM": downloadName = Find(args[0], InFolder); return null;
-                case "VOLT:DC:NPLC": case "VOLT:NPLC": case "VOLT:DC:RES": case "VOLT:DC:ZERO:AUTO": case "VOLT:DC:NULL:STAT":
-                case "VOLT:IMP:AUTO": case "VOLT:AC:BAND": case "FREQ:VOLT:RANG": case "TRIG:SLOP": case "TRIG:DEL":
-                case "TRIG:DEL:AUTO": case "OUTP:TRIG:SLOP": case "HCOP:SDUM:DATA:FORM":
+                case "VOLT:DC:NPLC": case "VOLT:NPLC": nplc = double.Parse(args[0], CultureInfo.InvariantCulture); return null;
+                case "VOLT:DC:ZERO:AUTO": autoZero = args[0].ToUpperInvariant() == "ON"; return null;
+                case "VOLT:DC:RES": case "VOLT:DC:NULL:STAT": case "VOLT:IMP:AUTO": case "VOLT:AC:BAND":
+                case "FREQ:VOLT:RANG": case "TRIG:SLOP": case "TRIG:DEL": case "TRIG:DEL:AUTO": case "OUTP:TRIG:SLOP": case "HCOP:SDUM:DATA:FORM":
                     return null;
             }
             // CONF:VOLT:DC measures the signal VOLT, CONF:VOLT:AC the signal VOLT:AC, and so on.
@@ -188,6 +193,8 @@ namespace DmmStandIn
         private void Configure(string measured, string[] args)
         {
             function = measured;
+            nplc = 0;
+            autoZero = true;
             configuration = string.Join(",", (args.Length > 0 ? args : new[] { "DEF", "DEF" }).Select(arg =>
                 double.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out double number) ? FormatReading(number) : arg.ToUpperInvariant()));
         }
@@ -220,6 +227,7 @@ namespace DmmStandIn
         private void Take(int count)
         {
             double[] values = signals.GetValueOrDefault(function, new[] { 0.0 });
+            Thread.Sleep(TimeSpan.FromSeconds(count * nplc / 60 * (autoZero ? 2 : 1)));
             for (int i = 0; i < count; i++)
             {
                 int next = nextReading.GetValueOrDefault(function);
