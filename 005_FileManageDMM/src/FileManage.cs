@@ -101,6 +101,7 @@ namespace FileManageDMM
                 // State files are saved with a ".sta" extension and preference files with ".prf",
                 // so the recall and the deletes below name them that way.
                 myDmm.WriteString("MMEM:LOAD:STAT \"INT:\\OhmsStat.sta\"");
+                myDmm.WriteString("MMEM:LOAD:PREF \"INT:\\OhmsPref.prf\"");
                 myDmm.WriteString("CONF?");
                 queryReivedConfig = myDmm.ReadString();
                 Console.WriteLine("Reloaded Configuration is: " + queryReivedConfig);

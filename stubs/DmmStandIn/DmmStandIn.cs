@@ -147,7 +147,7 @@ namespace DmmStandIn
                     Store(args[0], ".sta", "CONF:" + function + " " + configuration + "\nSAMP:COUN " + sampleCount + "\nTRIG:COUN " + triggerCount + "\nTRIG:SOUR " + triggerSource);
                     return null;
                 case "MMEM:STOR:PREF": Store(args[0], ".prf", "DISP:VIEW " + view); return null;
-                case "MMEM:LOAD:STAT":
+                case "MMEM:LOAD:STAT": case "MMEM:LOAD:PREF":
                     if (Find(args[0], Files.ContainsKey) is string state)
                         foreach (string setting in Encoding.Latin1.GetString(Files[state]).Split('\n'))
                             Execute(setting);
