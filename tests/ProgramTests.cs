@@ -92,12 +92,14 @@ namespace Programs.Tests
         [Fact]
         public void FunctionsExample_prints_one_reading_of_every_function()
         {
-            string output = new Bench("VOLT=1.5", "VOLT:AC=2.5", "CURR=0.125", "CURR:AC=0.25", "RES=100.5", "FRES=50.25", "FREQ=60", "TEMP=23.5")
-                .Run("FunctionsExample");
+            var bench = new Bench("VOLT=1.5", "VOLT:AC=2.5", "CURR=0.125", "CURR:AC=0.25", "RES=100.5", "FRES=50.25", "FREQ=60", "TEMP=23.5");
+            string output = bench.Run("FunctionsExample");
 
             foreach (var (line, value) in new[] { ("DCV", 1.5), ("ACV", 2.5), ("DCI", 0.125), ("ACI", 0.25), ("2 Wire Resistance", 100.5),
                 ("4 Wire Resistance", 50.25), ("Freq", 60), ("Temperature", 23.5) })
                 Assert.Equal(value, double.Parse(Regex.Match(output, line + " Reading = (.*)\n").Groups[1].Value, CultureInfo.InvariantCulture));
+            // The AC current reading is taken with the AC current filter set for signals above 200 Hz.
+            Assert.Equal("200", bench.Meter.Settings["CURR:AC:BAND"]);
         }
 
         [Theory]

@@ -62,7 +62,7 @@ namespace CsharpExample
                 myDmm.WriteString("CONF:CURR:AC .01, 0.0001", true);
                 // This band setting is sent while the meter is configured for AC current, after
                 // CONF:CURR:AC.
-                myDmm.WriteString("VOLT:AC:BAND 200", true);
+                myDmm.WriteString("CURR:AC:BAND 200", true);
                 myDmm.WriteString("READ?", true);
                 string ACIresult = myDmm.ReadString();
                 Console.WriteLine("ACI Reading = " + ACIresult);

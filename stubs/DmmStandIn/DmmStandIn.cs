@@ -36,6 +36,8 @@ namespace DmmStandIn
 
         public bool Usb;
         public readonly Queue<string> Errors = new Queue<string>();
+        // The last arguments of each setting that has no other effect here, such as VOLT:AC:BAND.
+        public readonly Dictionary<string, string> Settings = new Dictionary<string, string>();
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
 
         // The settings that *RST restores.
@@ -167,8 +169,9 @@ namespace DmmStandIn
                 case "MMEM:DOWN:FNAM": downloadName = Find(args[0], InFolder); return null;
                 case "VOLT:DC:NPLC": case "VOLT:NPLC": nplc = double.Parse(args[0], CultureInfo.InvariantCulture); return null;
                 case "VOLT:DC:ZERO:AUTO": autoZero = args[0].ToUpperInvariant() == "ON"; return null;
-                case "VOLT:DC:RES": case "VOLT:DC:NULL:STAT": case "VOLT:IMP:AUTO": case "VOLT:AC:BAND":
+                case "VOLT:DC:RES": case "VOLT:DC:NULL:STAT": case "VOLT:IMP:AUTO": case "VOLT:AC:BAND": case "CURR:AC:BAND":
                 case "FREQ:VOLT:RANG": case "TRIG:SLOP": case "TRIG:DEL": case "TRIG:DEL:AUTO": case "OUTP:TRIG:SLOP": case "HCOP:SDUM:DATA:FORM":
+                    Settings[header] = string.Join(",", args);
                     return null;
             }
             // CONF:VOLT:DC measures the signal VOLT, CONF:VOLT:AC the signal VOLT:AC, and so on.
@@ -188,6 +191,7 @@ namespace DmmStandIn
             sampleCount = triggerCount = 1;
             busTriggers = 0;
             memory.Clear();
+            Settings.Clear();
         }
 
         private void Configure(string measured, string[] args)
