@@ -20,7 +20,8 @@ namespace MaximumAccuracy
 
                 // NO_LOCK leaves the session unlocked; 5000 is the open timeout in milliseconds.
                 myDmm.IO = (IMessage)grm.Open(InstrumentAddress, AccessMode.NO_LOCK, 5000, "");
-                // One reading at NPLC 100 with auto zero on takes over 3 s, so reads wait up to 10000 ms.
+                // One reading at NPLC 100 with auto zero on takes over 3 s, so reads wait up to
+                // 10000 ms.
                 myDmm.IO.Timeout = 10000;
 
                 // Clear Error Queue and reset DMM: 

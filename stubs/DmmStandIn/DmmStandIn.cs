@@ -191,7 +191,6 @@ namespace DmmStandIn
             sampleCount = triggerCount = 1;
             busTriggers = 0;
             memory.Clear();
-            Settings.Clear();
         }
 
         private void Configure(string measured, string[] args)
