@@ -49,7 +49,7 @@ namespace FastestDCVMeasurements
                 curTemp = 0.0003333333333333333;
                 // curTemp * 1000 is 0.3333 here, which rounds to 0, so numplc is 0 and the later
                 // timeout works out to 100 * 0 + 500 = 500 ms.
-                numplc = (int)System.Math.Round(System.Math.Round(curTemp * (double)1000));
+                numplc = (int)System.Math.Round(curTemp * 1000);
 
                 //turn the autozero off
                 myDmm.WriteString("VOLT:DC:ZERO:AUTO OFF", true);
