@@ -46,8 +46,7 @@ namespace ExtTriggering
                 // the 3000 ms timeout must cover the wait for every trigger edge or this read
                 // throws.
                 var measureResult = myDmm.ReadList(IEEEASCIIType.ASCIIType_Any, ",;");
-                System.Array array = (System.Array)measureResult;
-                foreach(object item in array)
+                foreach(object item in (System.Array)measureResult)
                 {
                     // Each item from ReadList is converted with the current culture's number
                     // format.
