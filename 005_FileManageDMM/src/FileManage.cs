@@ -23,7 +23,7 @@ namespace FileManageDMM
             string myFile;
             string queryCurrentConfig;
             string queryResetConfig;
-            string queryReivedConfig;
+            string queryReloadedConfig;
             int fileLength;
             byte[] fileBytesPlus1;
             FileStream fileToUpload;
@@ -69,8 +69,7 @@ namespace FileManageDMM
                 // The reply is a definite-length IEEE block, so the bytes are taken as-is; reading
                 // it as a string could stop at embedded terminators.
                 fileBytes = (byte[])myDmm.ReadIEEEBlock(IEEEBinaryType.BinaryType_UI1, false, true);
-                String enc = "UTF-8";
-                fileData = Encoding.GetEncoding(enc).GetString(fileBytes);
+                fileData = Encoding.UTF8.GetString(fileBytes);
                 Console.WriteLine("\\nReadings from File:");
                 Console.WriteLine(fileData);
                 CheckDMMError(myDmm);
@@ -103,8 +102,8 @@ namespace FileManageDMM
                 myDmm.WriteString("MMEM:LOAD:STAT \"INT:\\OhmsStat.sta\"");
                 myDmm.WriteString("MMEM:LOAD:PREF \"INT:\\OhmsPref.prf\"");
                 myDmm.WriteString("CONF?");
-                queryReivedConfig = myDmm.ReadString();
-                Console.WriteLine("Reloaded Configuration is: " + queryReivedConfig);
+                queryReloadedConfig = myDmm.ReadString();
+                Console.WriteLine("Reloaded Configuration is: " + queryReloadedConfig);
                 Console.WriteLine("Press any key to continue to Example 3");
                 Console.ReadKey();
 
