@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using Ivi.Visa.Interop;
-using Microsoft.VisualBasic.CompilerServices;
 
 namespace Digitizing;
 
@@ -78,7 +77,7 @@ internal static class Digitize
             {
                 // A malformed or empty element throws here and ends the listing through the outer
                 // catch.
-                var val = Conversions.ToDouble(nextValue);
+                var val = Convert.ToDouble(nextValue);
                 Console.WriteLine(val.ToString());
             }
         }
