@@ -105,7 +105,7 @@ namespace MaximumAccuracy
                 }
                 while (!(strCompleteErr.Contains("No error")));
                 // Thrown only when at least one error was queued; Main's catch prints it.
-                throw new Exception(("Exception: Encountered system error(s)\n" + strErrVal));
+                throw new Exception("Exception: Encountered system error(s)\n" + strErrVal);
             }
             // If no error, return.
         }
